@@ -54,8 +54,8 @@ namespace Example01_DoubleAnimationUKF
             rect.Fill = Brushes.Blue;
             cvs1.Children.Add(rect);
 
-            DoubleAnimationUsingKeyFrames daUSF = DaUKF();
-            _clock = daUSF.CreateClock();
+            DoubleAnimationUsingKeyFrames daUKF = DaUKF();
+            _clock = daUKF.CreateClock();
             rect.ApplyAnimationClock(Canvas.LeftProperty, _clock);
             // Attach the clock and then stop it at once, so the square does not move until Start
             // is pressed.
@@ -73,25 +73,25 @@ namespace Example01_DoubleAnimationUKF
         /// </summary>
         private DoubleAnimationUsingKeyFrames DaUKF()
         {
-            DoubleAnimationUsingKeyFrames ovp =
+            DoubleAnimationUsingKeyFrames daUKF =
                 new DoubleAnimationUsingKeyFrames();
             
-            LinearDoubleKeyFrame fuOK1 = new LinearDoubleKeyFrame()
+            LinearDoubleKeyFrame keyFrame1 = new LinearDoubleKeyFrame()
             {
                 KeyTime = KeyTime.FromTimeSpan(new TimeSpan(0, 0, 0)),
                 Value = 0,
             };
-            LinearDoubleKeyFrame fuOK2 = new LinearDoubleKeyFrame()
+            LinearDoubleKeyFrame keyFrame2 = new LinearDoubleKeyFrame()
             {
                 KeyTime = KeyTime.FromTimeSpan(new TimeSpan(0, 0, 2)),
                 Value = 450,
             };
-            LinearDoubleKeyFrame fuOK3 = new LinearDoubleKeyFrame()
+            LinearDoubleKeyFrame keyFrame3 = new LinearDoubleKeyFrame()
             {
                 KeyTime = KeyTime.FromTimeSpan(new TimeSpan(0, 0, 7)),
                 Value = 50,
             };
-            LinearDoubleKeyFrame fuOK4 = new LinearDoubleKeyFrame()
+            LinearDoubleKeyFrame keyFrame4 = new LinearDoubleKeyFrame()
             {
                 KeyTime = KeyTime.FromTimeSpan(new TimeSpan(0, 0, 8)),
                 Value = 200,
@@ -103,18 +103,18 @@ namespace Example01_DoubleAnimationUKF
                 Value = 0,
             };
 
-            ovp.KeyFrames.Add(fuOK1);
-            ovp.KeyFrames.Add(fuOK2);
-            ovp.KeyFrames.Add(fuOK3);
-            ovp.KeyFrames.Add(fuOK4);
-            ovp.KeyFrames.Add(end);
+            daUKF.KeyFrames.Add(keyFrame1);
+            daUKF.KeyFrames.Add(keyFrame2);
+            daUKF.KeyFrames.Add(keyFrame3);
+            daUKF.KeyFrames.Add(keyFrame4);
+            daUKF.KeyFrames.Add(end);
 
-            ovp.BeginTime = new TimeSpan(0, 0, 0);
+            daUKF.BeginTime = new TimeSpan(0, 0, 0);
             // The duration equals the last key time, so each loop ends at X 0 and restarts from X
             // 0 with no jump.
-            ovp.Duration = new TimeSpan(0, 0, TIME);
-            ovp.RepeatBehavior = RepeatBehavior.Forever;
-            return ovp;
+            daUKF.Duration = new TimeSpan(0, 0, TIME);
+            daUKF.RepeatBehavior = RepeatBehavior.Forever;
+            return daUKF;
         }
         #endregion
 
