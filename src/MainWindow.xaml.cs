@@ -154,7 +154,7 @@ namespace Example01_DoubleAnimationUKF
             // 48 fps over 10 s gives 480 sample times: 0, 1/48, 2/48 … 479/48. The last one is
             // just under 10 s, so the frame at 10 s is the same as the one at 0 and does not
             // repeat when the cycle loops.
-            IEnumerable<double> seconds = Enumerable.Range(0, frames).Select(t => (double)t / (double)fps);
+            IEnumerable<double> seconds = Enumerable.Range(0, frames).Select(t => (double)t / fps);
 
             AviManager aviManager = new AviManager(filepath, false);
             VideoStream videoStream = null;
